@@ -35,9 +35,12 @@ namespace gpuoccontrol
                     SetGPUOC(OCV);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                // A missing library or entry point, or a failing driver call, is reported and
+                // the tool exits with 1, so the offset is not taken as applied.
+                Console.Error.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -14,6 +14,8 @@ namespace GPUOC_APP
         {
             this.InitializeComponent();
             SystemEvents.PowerModeChanged += OnPowerModeChanged;
+            // The static event would keep a closed dialog alive and still call into it.
+            this.Closed += (sender, e) => SystemEvents.PowerModeChanged -= OnPowerModeChanged;
         }
         private void BTN_Cancel_Click(object sender, RoutedEventArgs e)
         {
@@ -252,10 +254,11 @@ namespace GPUOC_APP
                     }
                 }
                 // The ninth step would fall short of the target, so tick 10 snaps to the exact
-                // angle and stops the animation before the next poll.
+                // angle, kept inside the same -127 to 127 span, and stops the animation before
+                // the next poll.
                 if(timer_count == 10)
                 {
-                    Arc_freq.EndAngle = angle_new;
+                    Arc_freq.EndAngle = Math.Max(-127, Math.Min(127, angle_new));
                     updateFreqUI = false;
                 }
                 Update_freq_ui_color((int)Arc_freq.EndAngle);
@@ -288,7 +291,7 @@ namespace GPUOC_APP
             {
                 r = (byte)((127 - EndAngle) / 3);
                 g = (byte)(255);
-                b = (byte)(EndAngle * 2 - 26);
+                b = (byte)Math.Max(EndAngle * 2 - 26, 0);
             }
             else
             {
