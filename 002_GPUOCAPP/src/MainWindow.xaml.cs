@@ -140,13 +140,13 @@ namespace GPUOC_APP
                 String gpuName = Marshal.PtrToStringUni(gpuname);
                 GPU_Name.Content += gpuName;
                 GPU_base_v.Content = Get_GPU_Base_Clock().ToString();
-                int bosst_clock = Get_GPU_Boost_Clock();
-                GPU_boost_v.Content = bosst_clock.ToString();
+                int boost_clock = Get_GPU_Boost_Clock();
+                GPU_boost_v.Content = boost_clock.ToString();
                 int oc_range = Get_GPU_Overclock_Max();
                 SL_Increment.Maximum = oc_range;
                 // The gauge's full scale is the boost clock plus the largest allowed offset, so a
                 // fully overclocked card can reach the end of the arc.
-                GPUfreqfull = bosst_clock + oc_range;
+                GPUfreqfull = boost_clock + oc_range;
                 SL_Increment.Minimum = 0;
                 freq_new = Get_GPU_Graphics_Clock();
                 int oc_setValue = Get_GPU_Overclock_range();
@@ -271,11 +271,11 @@ namespace GPUOC_APP
             // Maps the clock onto the arc's 254-degree sweep, from -127 to 127. For example, boost
             // 1500 plus headroom 200 gives a full scale of 1700, so 1700 / 254 = 6.69, rounded to
             // 6.7 MHz per degree.
-            Double TotalCircleDeg = GPUfreqfull / 254.0;
-            TotalCircleDeg = Math.Round(TotalCircleDeg, 1);
+            Double freqPerDeg = GPUfreqfull / 254.0;
+            freqPerDeg = Math.Round(freqPerDeg, 1);
             // With 6.7 MHz per degree, 1000 MHz gives round(149.25) - 127 = 22 degrees. Zero MHz
             // sits at the -127 start, and full scale sits at +127.
-            angle_new =  Math.Round(freq / TotalCircleDeg,0) - 127; //max 負
+            angle_new =  Math.Round(freq / freqPerDeg,0) - 127; //max 負
         }
         private void Update_freq_ui_color(int EndAngle)      //顏色漸變效果 大於0等於洪色 小於0小於黃色
         {
@@ -327,14 +327,14 @@ namespace GPUOC_APP
                 }
                 else
                 {
-                    var TSTW1 = new Warnings();
-                    TSTW1.Width = TSTW1.Width / rateW / 2;
-                    TSTW1.Height = TSTW1.Height / rateH / 2;
+                    var warning = new Warnings();
+                    warning.Width = warning.Width / rateW / 2;
+                    warning.Height = warning.Height / rateH / 2;
                     // The dialog's own XAML handlers are subscribed first and run first, closing
                     // it. Then these handlers run.
-                    TSTW1.BTN_Cancel.Click += BTN_Cancel_Click;
-                    TSTW1.BTN_OK.Click += BTN_OK_Click;
-                    TSTW1.ShowDialog();
+                    warning.BTN_Cancel.Click += BTN_Cancel_Click;
+                    warning.BTN_OK.Click += BTN_OK_Click;
+                    warning.ShowDialog();
                 }
             }
             else
@@ -345,14 +345,14 @@ namespace GPUOC_APP
         }
         void show_ACWarning()
         {
-            var TSTW1 = new Warnings();
+            var warning = new Warnings();
             // Uses the scale ratios that FitWindowSize set in the constructor.
-            TSTW1.Width = TSTW1.Width / rateW / 2;
-            TSTW1.Height = TSTW1.Height / rateH / 2;
-            TSTW1.BTN_Cancel.Click += BTN_Cancel_Click;
-            TSTW1.Text_tag.Text = "Please plug in the power.";
-            TSTW1.BTN_OK.Visibility = System.Windows.Visibility.Hidden;
-            TSTW1.ShowDialog();
+            warning.Width = warning.Width / rateW / 2;
+            warning.Height = warning.Height / rateH / 2;
+            warning.BTN_Cancel.Click += BTN_Cancel_Click;
+            warning.Text_tag.Text = "Please plug in the power.";
+            warning.BTN_OK.Visibility = System.Windows.Visibility.Hidden;
+            warning.ShowDialog();
         }
         private void BTN_OK_Click(object sender, RoutedEventArgs e)
         {
@@ -436,7 +436,7 @@ namespace GPUOC_APP
             }));
 
         }
-        private void Update_ACstatu()
+        private void Update_ACstatus()
         {
             if (System.Windows.SystemParameters.PowerLineStatus != System.Windows.PowerLineStatus.Online)
             {
@@ -453,7 +453,7 @@ namespace GPUOC_APP
             if (BTN_OFF.IsChecked == true)
             {
                 SL_Increment.Minimum = 0;
-                Update_ACstatu();
+                Update_ACstatus();
             }
         }
         private void BTN_ON_Click(object sender, RoutedEventArgs e)
@@ -461,7 +461,7 @@ namespace GPUOC_APP
             if (BTN_ON.IsChecked == true)
             {
                 SL_Increment.Minimum = 1;
-                Update_ACstatu();
+                Update_ACstatus();
             }
         }
 
