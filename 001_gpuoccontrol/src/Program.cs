@@ -21,16 +21,13 @@ namespace gpuoccontrol
         {
             // Only the first argument is read; with no arguments this throws before the try block,
             // so the tool exits with an unhandled exception rather than silently.
-            string oc = args[0];
             // Convert.ToInt16 limits the offset to -32768..32767 and throws on non-numeric text,
             // also outside the try.
-            int OCV = Convert.ToInt16(oc);
-            int init = 0;
+            int OCV = Convert.ToInt16(args[0]);
             try
             {
-                init = InitGPU_API();
                 // The offset is applied only when initialisation returns zero.
-                if (init == 0)
+                if (InitGPU_API() == 0)
                 {
                     SetGPUOC(OCV);
                 }

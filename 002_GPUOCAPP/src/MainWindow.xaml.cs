@@ -129,16 +129,13 @@ namespace GPUOC_APP
             _dbRawWidth = this.Width;
             _dbRawHeight = this.Height;
             FitWindowSize(); // 初始化完成後立刻強制縮小一次 
-            int gpuAPI = InitGPU_API();
             // A non-zero result leaves SetWMI unset and the timer stopped. Save stays hidden, and
             // power events are not subscribed, so it never reappears.
-            if (gpuAPI == 0)
+            if (InitGPU_API() == 0)
             {
                 SetWMI = new WMIEvent();
-                IntPtr gpuname = Get_GPU_name();
                 // The driver returns a UTF-16 string pointer.
-                String gpuName = Marshal.PtrToStringUni(gpuname);
-                GPU_Name.Content += gpuName;
+                GPU_Name.Content += Marshal.PtrToStringUni(Get_GPU_name());
                 GPU_base_v.Content = Get_GPU_Base_Clock().ToString();
                 int boost_clock = Get_GPU_Boost_Clock();
                 GPU_boost_v.Content = boost_clock.ToString();
@@ -290,7 +287,7 @@ namespace GPUOC_APP
             if (EndAngle < 128)
             {
                 r = (byte)((127 - EndAngle) / 3);
-                g = (byte)(255);
+                g = 255;
                 b = (byte)Math.Max(EndAngle * 2 - 26, 0);
             }
             else
@@ -367,8 +364,7 @@ namespace GPUOC_APP
                 }
                 else
                 {
-                    int per_data = (int)SL_Increment.Value;
-                    GPUOC_Freq = per_data;
+                    GPUOC_Freq = (int)SL_Increment.Value;
                     SetGPUOC();
                     SetWMI.UpdateGPUOCIcon(1);
                 }
@@ -382,8 +378,7 @@ namespace GPUOC_APP
         {
             // The setter must run before this call, because this reads the stored value back from
             // the registry.
-            String setvalue = GPUOC_Freq.ToString();
-            SetWMI.FileExec("gpuoccontrol.exe", setvalue);
+            SetWMI.FileExec("gpuoccontrol.exe", GPUOC_Freq.ToString());
         }
         public int GPUOC_Freq
         {
